@@ -33,7 +33,7 @@ namespace GetHeaders.classes
             // MinValue means "not set"; Program checks for exactly this value.
             StartDate = DateTime.MinValue;
             EndDate = DateTime.MinValue;
-            DataPath = @".\";
+            DataPath = ".";
             DownloadAll = false;
             TrimOld = true;
 
