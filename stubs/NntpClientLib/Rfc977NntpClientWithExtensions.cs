@@ -23,7 +23,6 @@ namespace NntpClientLib
         private static readonly string[] m_overviewFields =
             { "Article-ID", "Subject", "From", "Date", "Message-ID", "References", "Bytes", "Lines" };
 
-        private TcpClient m_client;
         private Stream m_stream;
         private bool? m_supportsXzver;
 
@@ -58,8 +57,7 @@ namespace NntpClientLib
                 host = server.Substring(0, colon);
                 port = Int32.Parse(server.Substring(colon + 1));
             }
-            m_client = new TcpClient(host, port);
-            m_stream = new BufferedStream(m_client.GetStream());
+            m_stream = new BufferedStream(new TcpClient(host, port).GetStream());
             var greeting = Text(ReadLine());
             if (!greeting.StartsWith("200") && !greeting.StartsWith("201"))
                 throw new Exception(greeting);
