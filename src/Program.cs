@@ -245,7 +245,8 @@ namespace GetHeaders
             {
                 var temp = client.RetrieveArticleHeader(check);
                 // Unlike ArticleHeader, no fallback parse here; an unparsable date throws.
-                var tdate = DateTime.Parse(temp["Date"][0]);
+                var tdate = DateTime.Parse(temp["Date"][0], System.Globalization.CultureInfo.CurrentCulture,
+                    System.Globalization.DateTimeStyles.AdjustToUniversal);
                 searchHistory.Add(check);
 
                 Console.WriteLine("Query for date : "  + check + " : " + tdate.ToString("u") + " " + when.Subtract(tdate).TotalDays.ToString("0.0000"));

@@ -98,7 +98,8 @@ namespace GetHeaders.Tests
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, assembly));
             foreach (var arg in args)
                 start.ArgumentList.Add(arg);
-            start.Environment["TZ"] = "UTC";
+            // A zone east of UTC, so that a date left in local time shows in the data file.
+            start.Environment["TZ"] = "Asia/Tokyo";
             return Process.Start(start);
         }
 

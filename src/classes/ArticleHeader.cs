@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using NntpClientLib;
 
 namespace GetHeaders.classes
@@ -24,14 +25,15 @@ namespace GetHeaders.classes
             m_messageId = head["Message-ID"][0];
             m_articleId = Int64.Parse(head["Article-ID"][0]);
             m_bytes = Int64.Parse(head["Bytes"][0]);
-            bool dateCheck = DateTime.TryParse(head["Date"][0], out m_date);
+            // Dates with a time zone are converted to UTC, which ToString writes.
+            bool dateCheck = DateTime.TryParse(head["Date"][0], CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal, out m_date);
             // If the full date string does not parse, the last space-separated token is dropped
             // and parsing retried; a second failure throws and aborts the caller.
             if (!dateCheck)
             {
                 var tempstring = head["Date"][0];
                 tempstring = tempstring.Substring(0, tempstring.LastIndexOf(' '));
-                dateCheck = DateTime.TryParse(tempstring, out m_date);
+                dateCheck = DateTime.TryParse(tempstring, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal, out m_date);
                 if (!dateCheck)
                 {
                     throw new Exception("Invalid Date String in Header : " + head["Date"][0]);
