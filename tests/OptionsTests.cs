@@ -12,7 +12,7 @@ namespace GetHeaders.Tests
         {
             var config = Path.GetTempFileName();
             File.WriteAllText(config, "# settings\nServer=news.test.invalid\nGroup=alt.config\nRetreiveBlockSize=10\n"
-                + "TimeBufferSize=3\nStartDate=2020-13-40\nDownloadAll=true\n");
+                + "TimeBufferSize=3\nStartDate=2020-13-40\nDownloadAll=true\nUsername = spaced user\n");
             var printed = new StringWriter();
             var console = Console.Out;
             Console.SetOut(printed);
@@ -22,6 +22,7 @@ namespace GetHeaders.Tests
 
                 Assert.Equal("news.test.invalid", opt.Server);
                 Assert.Equal("alt.cli", opt.Group);
+                Assert.Equal("spaced user", opt.Username);
                 Assert.Equal(10, opt.RetreiveBlockSize);
                 Assert.Equal(3, opt.TimeBufferSize);
                 Assert.True(opt.DownloadAll);

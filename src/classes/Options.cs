@@ -75,10 +75,10 @@ namespace GetHeaders.classes
                         if (index != -1)
                         {
                             // Splits on the first '=', so a value may itself contain '='. Keys
-                            // match case-insensitively but are not trimmed, so "Group = x" yields
-                            // the key "Group " and is ignored.
-                            var key = line.Substring(0, index);
-                            var value = line.Substring(index + 1, line.Length - index - 1);
+                            // match case-insensitively; both sides are trimmed, so "Group = x"
+                            // sets Group to "x".
+                            var key = line.Substring(0, index).Trim();
+                            var value = line.Substring(index + 1, line.Length - index - 1).Trim();
 
                             // Empty values are ignored for the typed keys, while the string keys
                             // below accept an empty value and overwrite earlier settings with it.
