@@ -20,6 +20,9 @@ namespace GetHeaders.Tests
                 Assert.Contains(name + " can not be empty", printed);
             Assert.Contains("-to  Trim Old", printed);
 
+            printed = h.Exec("-s", "localhost:1", "-u", "user", "-g", "alt.test", "-p");
+            Assert.Contains("Password can not be empty", printed);
+
             var missing = Path.Combine(h.Folder, "missing");
             printed = h.Exec("-s", "localhost:1", "-u", "user", "-p", "secret", "-g", "alt.test", "-dp", missing);
             Assert.Contains("Output path (" + missing + ") does not exist", printed);

@@ -231,8 +231,8 @@ namespace GetHeaders.classes
         private void ExtractOptions(string[] args)
         {
             // Arguments are read as flag/value pairs; a flag given as the last argument has no
-            // value, and args[i + 1] then throws. Unknown flags skip their following value too.
-            for (int i = 0; i < args.Length; i += 2)
+            // value and is ignored. Unknown flags skip their following value too.
+            for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 if (args[i].Equals("-sd"))
                 {
