@@ -87,7 +87,7 @@ namespace GetHeaders
             }
 
             // update the headers file
-            StreamWriter sw = new StreamWriter(new FileStream(DataFilePath, FileMode.Append));
+            using StreamWriter sw = new StreamWriter(new FileStream(DataFilePath, FileMode.Append));
 
             // download missing heardersets
             if (missingHeaderSets != null && missingHeaderSets.Count > 0)
@@ -192,8 +192,8 @@ namespace GetHeaders
                         Console.WriteLine();
                         Console.WriteLine(ex.ToString());
                         Console.WriteLine("****************************************************");
-                        // Rethrowing after logging ends the run; headers written so far stay in
-                        // the writer's buffer, since the writer is not closed on this path.
+                        // Rethrowing after logging ends the run; the writer is still closed on
+                        // the way out, so headers written so far are kept.
                         throw ex;
                     }
                     if (headerCounter % 5000 == 0)
@@ -330,7 +330,7 @@ namespace GetHeaders
                 long start = idList[i - 1] + 1;
                 long end = idList[i];
 
-                if (start != end)
+                if (start < end)
                 {
                     long tstart = start;
                     long tend = end - 1;

@@ -32,7 +32,7 @@ namespace GetHeaders.classes
             if (!dateCheck)
             {
                 var tempstring = head["Date"][0];
-                tempstring = tempstring.Substring(0, tempstring.LastIndexOf(' '));
+                tempstring = tempstring.Substring(0, Math.Max(0, tempstring.LastIndexOf(' ')));
                 dateCheck = DateTime.TryParse(tempstring, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal, out m_date);
                 if (!dateCheck)
                 {
