@@ -89,7 +89,7 @@ namespace GetHeaders.classes
                                 {
                                     // Accepts dates like 2020-3-7 or 2020-03-07; a bad value only
                                     // prints a message and keeps the previous value.
-                                    this.StartDate = DateTime.ParseExact(value.ToString(), "yyyy-M-d",
+                                    this.StartDate = DateTime.ParseExact(value, "yyyy-M-d",
                                         CultureInfo.InvariantCulture);
                                 }
                                 catch (Exception ex)
@@ -102,7 +102,7 @@ namespace GetHeaders.classes
                             {
                                 try
                                 {
-                                    this.EndDate = DateTime.ParseExact(value.ToString(), "yyyy-M-d",
+                                    this.EndDate = DateTime.ParseExact(value, "yyyy-M-d",
                                         CultureInfo.InvariantCulture);
                                 }
                                 catch (Exception ex)
@@ -240,7 +240,7 @@ namespace GetHeaders.classes
                     {
                         // The parse failure is caught and reported, keeping the previous or
                         // default date.
-                        this.StartDate = DateTime.ParseExact(args[i + 1].Trim().ToString(), "yyyy-M-d",
+                        this.StartDate = DateTime.ParseExact(args[i + 1].Trim(), "yyyy-M-d",
                                         CultureInfo.InvariantCulture);
                     }
                     catch (Exception ex)
@@ -252,7 +252,7 @@ namespace GetHeaders.classes
                 {
                     try
                     {
-                        this.EndDate = DateTime.ParseExact(args[i + 1].Trim().ToString(), "yyyy-M-d",
+                        this.EndDate = DateTime.ParseExact(args[i + 1].Trim(), "yyyy-M-d",
                                         CultureInfo.InvariantCulture);
                     }
                     catch (Exception ex)
