@@ -109,7 +109,7 @@ namespace GetHeaders
                     // parse results
                     foreach (ArticleHeadersDictionary head in articleHeaders)
                     {
-                        ArticleHeader temp = new classes.ArticleHeader(head);
+                        ArticleHeader temp = new ArticleHeader(head);
 
                         // The server may return articles outside the requested range; only those
                         // inside it are written.
@@ -161,7 +161,7 @@ namespace GetHeaders
                 {
                     try
                     {
-                        ArticleHeader temp = new classes.ArticleHeader(head);
+                        ArticleHeader temp = new ArticleHeader(head);
 
                         // lastDate only ever rises, so a single article dated past maxDate stops
                         // the whole download even if later articles are older.
