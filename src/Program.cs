@@ -19,8 +19,7 @@ namespace GetHeaders
         static void Main(string[] args)
         {
             Options opt = new Options(args);
-            var check = opt.VerifyOptions();
-            if (!check)
+            if (!opt.VerifyOptions())
             {
                 Environment.Exit(0);
             }
@@ -76,10 +75,8 @@ namespace GetHeaders
             }
             else if (maxID == -1 && opt.StartDate != DateTime.MinValue)
             {
-                DateTime searchDate = opt.StartDate;
-                searchDate = searchDate.Subtract(new TimeSpan(opt.TimeBufferSize, 0, 0));
-                long idStartSearch = GetIndexIdForDate(client, searchDate);
-                idStart = idStartSearch;
+                DateTime searchDate = opt.StartDate.Subtract(new TimeSpan(opt.TimeBufferSize, 0, 0));
+                idStart = GetIndexIdForDate(client, searchDate);
             }
             else
             {
