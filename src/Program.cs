@@ -385,8 +385,8 @@ namespace GetHeaders
             Console.WriteLine("Removing old headers");
             var maxEpoch = max.Subtract(olderThanSpan);
 
-            Int64 tk = 0;
-            Int64 th = 0;
+            Int64 keptCount = 0;
+            Int64 droppedCount = 0;
             using (var reader = new StreamReader(dataFilePath))
             using (var writer = new StreamWriter(dataFilePath + ".trimmed"))
             {
@@ -402,18 +402,18 @@ namespace GetHeaders
                     if (date > maxEpoch)
                     {
                         writer.WriteLine(line);
-                        tk++;
+                        keptCount++;
                     }
                     else
                     {
-                        th++;
+                        droppedCount++;
                     }
                     line = reader.ReadLine();
                 }
             }
 
-            Console.WriteLine("Headers kept    : " + tk);
-            Console.WriteLine("Headers dropped : " + th);
+            Console.WriteLine("Headers kept    : " + keptCount);
+            Console.WriteLine("Headers dropped : " + droppedCount);
 
             // The original is deleted only after the trimmed copy is fully written and closed; a
             // failure between delete and move leaves only the ".trimmed" file.
